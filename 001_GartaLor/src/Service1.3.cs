@@ -1,7 +1,6 @@
-using Entities;
 using GartaLor.Model;
-using GartaLor.Model.Platform;
 using log4net;
+using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -18,7 +17,6 @@ using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Timers;
-using WebSocketCustom;
 using WebSocketSharp;
 
 namespace GartaLor
@@ -28,8 +26,8 @@ namespace GartaLor
         public partial class GartaLorFunc
         {
             public static int TimerCallBackTimeOut = 20000;
-            public static string Url = "wss://agents.example/ws/agents/";
-            private static string _releasesPath = @"\\192.168.22.102\sto-storage\release_braratro";
+            public static string Url = Properties.Settings.Default.Url;
+            private static string _releasesPath = Properties.Settings.Default.ReleasesShare + @"\release_braratro";
 
             #region Обновление клиента
             /// <summary>
@@ -48,13 +46,13 @@ namespace GartaLor
                 // The name is "logs_<service>_<from>.zip" for one day and
                 // "logs_<service>_<from>_<to>.zip" for a range. Both dates use dd-MM-yyyy.
                 string fileName = "logs_" + service + "_" + (days == 0 ? dateFrom.ToString("dd-MM-yyyy") + ".zip" : (dateFrom.ToString("dd-MM-yyyy") + "_" + dateTo.ToString("dd-MM-yyyy") + ".zip"));
-                string ftpFilePath = "sftp://203.0.113.10:20105/sftp_user/logs/" + machineName;
-                string logsServerPath = GetServerPath(service) + @"\logs";
+                string ftpFilePath = "sftp://" + Properties.Settings.Default.SftpHost + ":20105/sftp_user/logs/" + machineName;
 
-                var clientSFTP = new SFTPClient("203.0.113.10", 20105, "sftp_user", "<sftp-password>");
+                var clientSFTP = new SFTPClient(Properties.Settings.Default.SftpHost, 20105, "sftp_user", "<sftp-password>");
 
                 try
                 {
+                    string logsServerPath = GetServerPath(service) + @"\logs";
                     // If the remote folder already holds files for this name, the local name gets
                     // a counter so an earlier upload is not overwritten.
                     if (CheckLogsOnFtp(fileName, machineName, clientSFTP, out int attempt))
@@ -290,7 +288,7 @@ namespace GartaLor
                     p.StartInfo.FileName = "cmd.exe";
                     p.Start();
                     // The mapping is persistent and is issued on every Version call.
-                    p.StandardInput.WriteLine(@"net use s: \\192.168.22.102\sto-storage /persistent:yes");
+                    p.StandardInput.WriteLine($@"net use s: {Properties.Settings.Default.ReleasesShare} /persistent:yes");
                     p.Close();
                     Logger.Log.Info("Команда выполнена");
                 }
@@ -415,6 +413,283 @@ namespace GartaLor
 
             #endregion
 
+            #endregion
+
+            #region Команды
+            /// <summary>
+            /// Throws on failure; a disabled service is switched to Automatic before it is started.
+            /// </summary>
+            public static void StartService(string service)
+            {
+                var svc = new ServiceController(service);
+                if (ServiceHelper.GetServiceStartMode(svc) == ServiceStartMode.Disabled)
+                {
+                    ServiceHelper.ChangeStartMode(svc, ServiceStartMode.Automatic);
+                }
+                if (svc.Status != ServiceControllerStatus.Running)
+                {
+                    svc.Start();
+                    svc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
+                }
+            }
+
+            /// <summary>
+            /// Stops the service; with changeSartMode it is also disabled, so nothing restarts it.
+            /// </summary>
+            public static string DisabledService(string service, bool changeSartMode = true)
+            {
+                try
+                {
+                    var svc = new ServiceController(service);
+                    if (changeSartMode)
+                    {
+                        ServiceHelper.ChangeStartMode(svc, ServiceStartMode.Disabled);
+                    }
+                    if (svc.Status != ServiceControllerStatus.Stopped)
+                    {
+                        svc.Stop();
+                        svc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMinutes(1));
+                    }
+                    return string.Empty;
+                }
+                catch (Exception e)
+                {
+                    Logger.Log.Error($"{e}");
+                    return "Ошибка: " + e.Message;
+                }
+            }
+
+            public static string Restarting(string service)
+            {
+                return WhileStopped(service, () => { });
+            }
+
+            public static string DeleteLic(string path, string service)
+            {
+                return WhileStopped(service, () => File.Delete(path + @"\data\license.txt"));
+            }
+
+            /// <summary>
+            /// Deleting the stored restrictions while the server is stopped resets them.
+            /// </summary>
+            public static string DeleteRestrictionsLic(string path, string service)
+            {
+                return WhileStopped(service, () => File.Delete(path + @"\data\RestrictionsState.dat"));
+            }
+
+            public static string PortChange(string path, string newport, string port, string service)
+            {
+                string file = path + @"\resto.properties";
+                return WhileStopped(service, () => File.WriteAllText(file, File.ReadAllText(file).Replace("port=" + port, "port=" + newport)));
+            }
+
+            /// <summary>
+            /// Stops the service, runs action and starts the service again; the first failure ends
+            /// the chain and becomes the error string.
+            /// </summary>
+            private static string WhileStopped(string service, Action action)
+            {
+                string error = DisabledService(service, false);
+                if (!string.IsNullOrEmpty(error))
+                {
+                    return error;
+                }
+                try
+                {
+                    action();
+                    StartService(service);
+                    return string.Empty;
+                }
+                catch (Exception e)
+                {
+                    Logger.Log.Error($"{e}");
+                    return "Ошибка: " + e.Message;
+                }
+            }
+
+            /// <summary>
+            /// param is the whole new text of resto.properties.
+            /// </summary>
+            public static string RestoPropertiesChange(string path, string param)
+            {
+                try
+                {
+                    File.WriteAllText(path + @"\resto.properties", param);
+                    return string.Empty;
+                }
+                catch (Exception e)
+                {
+                    Logger.Log.Error($"{e}");
+                    return "Ошибка: " + e.Message;
+                }
+            }
+
+            public static string SendRP(string path)
+            {
+                return File.ReadAllText(path + @"\resto.properties");
+            }
+
+            public static string SendLicTxt(string path)
+            {
+                return File.ReadAllText(path + @"\data\license.txt");
+            }
+
+            public static string MemJvmMx(string service, int JvmMx)
+            {
+                return SetRegistryValue(JvmKey(service), "JvmMx", JvmMx, RegistryValueKind.DWord);
+            }
+
+            public static string MemJvmMs(string service, int JvmMs)
+            {
+                return SetRegistryValue(JvmKey(service), "JvmMs", JvmMs, RegistryValueKind.DWord);
+            }
+
+            /// <summary>
+            /// Procrun's key that holds the JVM memory of the service, in MB.
+            /// </summary>
+            private static string JvmKey(string service)
+            {
+                return @"SOFTWARE\Wow6432Node\Apache Software Foundation\Procrun 2.0\" + service + @"\Parameters\Java";
+            }
+
+            public static string RenameDescription(string service, string description)
+            {
+                return SetRegistryValue(@"SYSTEM\CurrentControlSet\Services\" + service, "Description", description, RegistryValueKind.String);
+            }
+
+            /// <summary>
+            /// Sets a value of an existing key under HKLM; a missing key is an error.
+            /// </summary>
+            private static string SetRegistryValue(string keyName, string name, object value, RegistryValueKind kind)
+            {
+                try
+                {
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(keyName, true))
+                    {
+                        if (key == null)
+                        {
+                            throw new Exception($"раздел реестра {keyName} не найден");
+                        }
+                        key.SetValue(name, value, kind);
+                    }
+                    return string.Empty;
+                }
+                catch (Exception e)
+                {
+                    Logger.Log.Error($"{e}");
+                    return "Ошибка: " + e.Message;
+                }
+            }
+
+            /// <summary>
+            /// Changes the display name through WMI, so the running service manager sees it at once.
+            /// </summary>
+            public static string RenameDisplayName(string service, string displayName)
+            {
+                try
+                {
+                    var mngObj = new ManagementObject($"Win32_Service.Name='{service.Replace("\\", "\\\\").Replace("'", "\\'")}'");
+                    ManagementBaseObject inParams = mngObj.GetMethodParameters("Change");
+                    inParams["DisplayName"] = displayName;
+                    uint result = Convert.ToUInt32(mngObj.InvokeMethod("Change", inParams, null)["ReturnValue"]);
+                    if (result != 0)
+                    {
+                        return $"Ошибка: Win32_Service.Change вернул {result}";
+                    }
+                    return string.Empty;
+                }
+                catch (Exception e)
+                {
+                    Logger.Log.Error($"{e}");
+                    return "Ошибка: " + e.Message;
+                }
+            }
+
+            /// <summary>
+            /// Runs fire-and-forget like GetLogs and ends with exactly one message over Ws. A failed
+            /// backup has sent its own error reply, so only the service is started again.
+            /// </summary>
+            private static async void Update(string posId, string service, string path, string version, string DBName, string MachineName, string Server)
+            {
+                await Task.Delay(1000);
+                string error = DisabledService(service);
+                if (string.IsNullOrEmpty(error))
+                {
+                    if (!TryBackupDB(DBName, MachineName, posId))
+                    {
+                        try
+                        {
+                            StartService(service);
+                        }
+                        catch (Exception e)
+                        {
+                            Logger.Log.Error($"{e}");
+                        }
+                        return;
+                    }
+                    try
+                    {
+                        ExtractFile(GetRelease(Server, version), path);
+                        // Enables the service again, since DisabledService disabled it.
+                        StartService(service);
+                    }
+                    catch (Exception e)
+                    {
+                        error = "Ошибка: " + e.Message;
+                        Logger.Log.Error($"{e}");
+                    }
+                }
+                SendResult(posId, error);
+            }
+
+            /// <summary>
+            /// Installs a new instance from a release as the service DBName. check "true" takes a
+            /// Chain release, anything else an RMS one.
+            /// </summary>
+            private static async void NewServer(string posId, string port, string DBName, string MachineName, string description, string timezone, string check, string version)
+            {
+                await Task.Delay(1000);
+                string error;
+                try
+                {
+                    string archive = GetRelease(check == "true" ? "Chain" : "RMS", version);
+                    string path = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\" + DBName + "\\Server";
+                    ExtractFile(archive, path);
+                    File.WriteAllLines(path + @"\resto.properties", new string[] { "port=" + port, "database.name=" + DBName, "database.server=" + MachineName, "timezone=" + timezone });
+                    Process.Start("sc.exe", $"create {DBName} binPath= \"\\\"{path}\\tomcat\\bin\\tomcat.exe\\\" //RS//{DBName}\" start= auto").WaitForExit();
+                    error = RenameDescription(DBName, description);
+                    if (string.IsNullOrEmpty(error))
+                    {
+                        StartService(DBName);
+                    }
+                }
+                catch (Exception e)
+                {
+                    error = "Ошибка: " + e.Message;
+                    Logger.Log.Error($"{e}");
+                }
+                SendResult(posId, error);
+            }
+
+            /// <summary>
+            /// The 7-Zip archive of version in the release folder of kind (RMS or Chain).
+            /// </summary>
+            private static string GetRelease(string kind, string version)
+            {
+                string archive = Directory.GetFiles(_releasesPath + "\\" + kind).FirstOrDefault(f => Path.GetFileName(f).Contains(version));
+                if (archive == null)
+                {
+                    throw new Exception($"Версия {version} не найдена.");
+                }
+                return archive;
+            }
+
+            private static void SendResult(string posId, string error)
+            {
+                string msgResp = string.IsNullOrEmpty(error) ? new ResultJson(posId).ConvertToString() : new ResultJsonError(posId, error).ConvertToString();
+                Logger.Log.Info(msgResp);
+                Ws.Send(msgResp);
+            }
             #endregion
 
             #region Service
@@ -546,6 +821,68 @@ namespace GartaLor
                     }
 
                     return ServiceStartMode.Manual;
+                }
+            }
+
+            public static class Options
+            {
+                /// <summary>
+                /// Timer callback: when the socket is down, connects again with a new token.
+                /// </summary>
+                public static void ConnectionCheck(object state)
+                {
+                    try
+                    {
+                        if (!Ws.IsAlive)
+                        {
+                            Logger.Log.Warn("Connection lost, reconnecting to " + Url);
+                            StartWs();
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Log.Error($"{e}");
+                    }
+                }
+            }
+
+            public static class Collectors
+            {
+                /// <summary>
+                /// Timer callback: reports every instance of this machine in one Data message.
+                /// </summary>
+                public static void DataCollector(object state)
+                {
+                    try
+                    {
+                        var entries = new List<object>();
+                        foreach (var svc in ServiceController.GetServices())
+                        {
+                            string path;
+                            try
+                            {
+                                path = GetServerPath(svc.ServiceName);
+                            }
+                            catch (Exception)
+                            {
+                                // Not an instance: its executable path has no \Server\ folder.
+                                continue;
+                            }
+                            entries.Add(new
+                            {
+                                service = svc.ServiceName,
+                                displayName = svc.DisplayName,
+                                status = svc.Status.ToString(),
+                                startMode = ServiceHelper.GetServiceStartMode(svc).ToString(),
+                                path
+                            });
+                        }
+                        Ws.Send(JsonConvert.SerializeObject(new { jsonrpc = "2.0", id = _agent_id, method = "Data", @params = entries }, Formatting.Indented));
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Log.Error($"{e}");
+                    }
                 }
             }
             #endregion

@@ -16,7 +16,6 @@ using System.Management;
 using GartaLor.Properties;
 using System.Net.Sockets;
 using WebSocketSharp;
-using WebSocketSharp.Server;
 using Newtonsoft.Json;
 using Microsoft.Data.SqlClient;
 
@@ -37,7 +36,7 @@ namespace GartaLor
 
         protected override void OnStart(string[] args)
         {
-            Logger.Log.Info($"FullLogging = {(Settings.Default.FullLogging)}");
+            Logger.Log.Info($"FullLogging = {(Properties.Settings.Default.FullLogging)}");
             Model._Timer.StartAutoUpdateTimer();
             func = new GartaLorFunc();
             Thread thread = new Thread(func.Work);
@@ -112,7 +111,7 @@ namespace GartaLor
                 // Authorization header; if GetToken fails, _token keeps its previous value, or
                 // null on the first run.
                 GetToken();
-                Ws = new WebSocket("wss://service.example/ws/agents/", new string[] { });
+                Ws = new WebSocket(Url, new string[] { });
                 {
                     Logger.Log.Info("Connecting");
                     Ws.CustomHeaders = new Dictionary<string, string>
@@ -133,7 +132,7 @@ namespace GartaLor
             {
                 try
                 {
-                    var httpWebRequest = (HttpWebRequest)WebRequest.Create(new Uri("https://service.example/agents/token/"));
+                    var httpWebRequest = (HttpWebRequest)WebRequest.Create(new Uri(Properties.Settings.Default.TokenUrl));
                     httpWebRequest.Method = "POST";
                     httpWebRequest.ContentType = "application/json";
                     httpWebRequest.Timeout = 20000;
@@ -152,8 +151,8 @@ namespace GartaLor
                     }
                     var data1 = JsonConvert.SerializeObject(new 
                     {
-                        mac_address = Options.GetMACAddress(),
-                        public_ip = Options.GetLocalIPAddress(),
+                        mac_address = RegisterService.Program.GetMACAddress(),
+                        public_ip = RegisterService.Program.GetLocalIPAddress(),
                         agent_id = _agent_id
                     });
                     Logger.Log.Info(data1);
@@ -194,6 +193,28 @@ namespace GartaLor
                     // A missing or unreadable Agent.txt is logged and swallowed, so Work still
                     // goes on to request a token.
                     Logger.Log.Info("not registered");
+                }
+            }
+
+            /// <summary>
+            /// Backs DBName up into the SQL Server's own backup folder. A failure is logged and sent
+            /// as the error reply here, and false is returned.
+            /// </summary>
+            private static bool TryBackupDB(string DBName, string MachineName, string posId)
+            {
+                try
+                {
+                    Server server = new Server(MachineName);
+                    Backup backup = new Backup { Action = BackupActionType.Database, Database = DBName };
+                    backup.Devices.AddDevice($@"{server.BackupDirectory}\{DBName}_{DateTime.Now:dd-MM-yyyy_HH-mm}.bak", DeviceType.File);
+                    backup.SqlBackup(server);
+                    return true;
+                }
+                catch (Exception ex)
+                {
+                    Logger.Log.Error($"{ex}");
+                    Ws.Send(new Model.ResultJsonError(posId, "Ошибка: " + ex.Message).ConvertToString());
+                    return false;
                 }
             }
 

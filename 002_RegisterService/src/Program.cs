@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -6,7 +7,7 @@ using Newtonsoft.Json;
 
 namespace RegisterService
 {
-    internal class Program
+    public class Program
     {
         private static string _agent_id;
 
@@ -24,7 +25,7 @@ namespace RegisterService
                 {
                     throw new Exception("empty code");
                 }
-                Uri address = new Uri("https://registry.example/agents/register/");
+                Uri address = new Uri(ConfigurationManager.AppSettings["RegisterUrl"]);
 
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(address);
                 httpWebRequest.Method = "POST";

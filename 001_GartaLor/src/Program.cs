@@ -1,0 +1,12 @@
+using System.ServiceProcess;
+
+namespace GartaLor
+{
+    static class Program
+    {
+        static void Main()
+        {
+            ServiceBase.Run(new Service1());
+        }
+    }
+}
