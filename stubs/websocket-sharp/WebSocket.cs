@@ -54,9 +54,9 @@ namespace WebSocketSharp
         /// </summary>
         public void Connect()
         {
+            var socket = new ClientWebSocket();
             try
             {
-                var socket = new ClientWebSocket();
                 foreach (var protocol in _protocols)
                     socket.Options.AddSubProtocol(protocol);
                 if (CustomHeaders != null)
@@ -69,6 +69,7 @@ namespace WebSocketSharp
             }
             catch (Exception ex)
             {
+                socket.Dispose();
                 Error(ex);
             }
         }
@@ -112,6 +113,11 @@ namespace WebSocketSharp
             catch (Exception ex)
             {
                 Error(ex);
+            }
+            finally
+            {
+                // A closed socket is disposed, so it gives its connection back at once.
+                socket.Dispose();
             }
         }
 
