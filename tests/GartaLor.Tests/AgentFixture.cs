@@ -4,7 +4,6 @@ using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Threading;
-using GartaLor;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
