@@ -62,9 +62,10 @@ namespace GartaLor
                         fileName = fileName.Replace(".zip", $"({attempt}).zip");
                     }
 
-                    // The bound is inclusive, so a two-day difference makes three passes. Every
-                    // pass adds to the same zip, because 7-Zip's "a" command appends to an
-                    // existing archive.
+                    // A zip left by an earlier request is removed first. The bound is inclusive, so
+                    // a two-day difference makes three passes. Every pass adds to the same zip,
+                    // because 7-Zip's "a" command appends to an existing archive.
+                    File.Delete(logsServerPath + "\\" + fileName);
                     for (int i = 0; i <= days; i++)
                     {
                         CreateArchive(dateFrom.AddDays(i), fileName, logsServerPath);
@@ -77,6 +78,7 @@ namespace GartaLor
                         throw new Exception("На сервере отсутствуют логи за выбранный период.");
                     }
                     clientSFTP.UploadFile(logsServerPath + "\\" + fileName,machineName );
+                    File.Delete(logsServerPath + "\\" + fileName);
                 }
                 catch (Exception e)
                 {
@@ -326,7 +328,7 @@ namespace GartaLor
                     Logger.Log.Info($"{fileinfo.FileName} | {fileinfo.Arguments}");
                     // Blocks until 7-Zip exits, so callers see the extracted files when this
                     // returns.
-                    Process.Start(fileinfo).WaitForExit();
+                    using (var process = Process.Start(fileinfo)) process.WaitForExit();
                 }
                 catch (Exception e)
                 {
@@ -360,7 +362,7 @@ namespace GartaLor
                     Logger.Log.Info($"{fileinfo.FileName} | {fileinfo.Arguments}");
                     // Blocks until 7-Zip exits. GetLogs relies on this: each day's files are in
                     // the zip before the next day is added and before the existence check runs.
-                    Process.Start(fileinfo).WaitForExit();
+                    using (var process = Process.Start(fileinfo)) process.WaitForExit();
                 }
                 catch (Exception e)
                 {
@@ -656,7 +658,7 @@ namespace GartaLor
                     string path = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\" + DBName + "\\Server";
                     ExtractFile(archive, path);
                     File.WriteAllLines(path + @"\resto.properties", new string[] { "port=" + port, "database.name=" + DBName, "database.server=" + MachineName, "timezone=" + timezone });
-                    Process.Start("sc.exe", $"create {DBName} binPath= \"\\\"{path}\\tomcat\\bin\\tomcat.exe\\\" //RS//{DBName}\" start= auto").WaitForExit();
+                    using (var process = Process.Start("sc.exe", $"create {DBName} binPath= \"\\\"{path}\\tomcat\\bin\\tomcat.exe\\\" //RS//{DBName}\" start= auto")) process.WaitForExit();
                     error = RenameDescription(DBName, description);
                     if (string.IsNullOrEmpty(error))
                     {
@@ -750,7 +752,10 @@ namespace GartaLor
                         svc.ServiceName,
                         SERVICE_QUERY_CONFIG | SERVICE_CHANGE_CONFIG);
                     if (serviceHandle == IntPtr.Zero)
+                    {
+                        CloseServiceHandle(scManagerHandle);
                         throw new ExternalException("Open Service Error");
+                    }
 
                     // The ServiceStartMode numbers (Automatic 2, Manual 3, Disabled 4) equal the
                     // Win32 start-type codes, so the cast passes straight through. Null strings
@@ -767,6 +772,9 @@ namespace GartaLor
                         null,
                         null,
                         null);
+                    // ChangeServiceConfig's error code outlives these calls, which set none.
+                    CloseServiceHandle(serviceHandle);
+                    CloseServiceHandle(scManagerHandle);
 
                     if (result == false)
                     {
@@ -775,9 +783,6 @@ namespace GartaLor
                         throw new ExternalException("Could not change service start type: "
                             + win32Exception.Message);
                     }
-
-                    CloseServiceHandle(serviceHandle);
-                    CloseServiceHandle(scManagerHandle);
                 }
 
                 /// <summary>

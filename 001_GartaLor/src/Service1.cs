@@ -163,9 +163,12 @@ namespace GartaLor
 
                     // A non-success HTTP status makes GetResponse throw, which lands in the catch
                     // below and leaves the token unchanged.
-                    var result = new StreamReader(((HttpWebResponse)httpWebRequest.GetResponse()).GetResponseStream()).ReadToEnd();
+                    using (var response = (HttpWebResponse)httpWebRequest.GetResponse())
+                    {
+                        var result = new StreamReader(response.GetResponseStream()).ReadToEnd();
 
-                    _token = JsonConvert.DeserializeObject<Model.TokenObtainPair>(result).Token;
+                        _token = JsonConvert.DeserializeObject<Model.TokenObtainPair>(result).Token;
+                    }
                     Logger.Log.Info("Token received");
                 }
                 catch (Exception ex)

@@ -45,11 +45,13 @@ namespace RegisterService
                 {
                     requestStream.Write(bytes, 0, bytes.Length);
                 }
-                HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse();
-                var test = new StreamReader(response.GetResponseStream()).ReadToEnd();
-                // The response must be a JSON object with an "id" field; a missing field gives a
-                // null Id.
-                _agent_id = JsonConvert.DeserializeObject<AgentId>(test).Id;
+                using (HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse())
+                {
+                    var test = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    // The response must be a JSON object with an "id" field; a missing field gives a
+                    // null Id.
+                    _agent_id = JsonConvert.DeserializeObject<AgentId>(test).Id;
+                }
                 File.WriteAllText(execPath + "\\Agent.txt", _agent_id);
                 // Reached only after registration succeeded and the ID was saved.
                 Service.TryInstallAndStart();
@@ -72,9 +74,10 @@ namespace RegisterService
         {
             foreach (System.Net.NetworkInformation.NetworkInterface nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
             {
-                // Takes the first interface that is up, which may be a loopback or virtual
-                // adapter, in enumeration order.
-                if (nic.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up)
+                // Takes the first interface that is up and is not the loopback, in enumeration
+                // order; a virtual adapter listed first is still taken.
+                if (nic.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up
+                    && nic.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback)
                 {
                     return AddressBytesToString(nic.GetPhysicalAddress().GetAddressBytes());
                 }

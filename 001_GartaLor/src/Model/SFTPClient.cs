@@ -75,28 +75,31 @@ namespace GartaLor.Model
                 using (var client = new SftpClient(this._url, this._port, this._login, this._pass))
                 {
                     client.Connect();
-                    // If no entry matches, file is null and the download below throws, which the
-                    // empty catch absorbs.
-                    var file = client.ListDirectory(remoteVendorDirectory).FirstOrDefault(f => f.Name == fileName);
-                    // An existing local file is never overwritten.
+                    // If no entry matches, First throws before any local file is created, and the
+                    // catch below logs it.
+                    var file = client.ListDirectory(remoteVendorDirectory).First(f => f.Name == fileName);
+                    // An existing local file is never overwritten. The download goes to a ".part"
+                    // file that takes the final name only when complete.
                     if (!File.Exists(destinationFullName))
                     {
-                        using (FileStream fs = File.OpenWrite(destinationFullName))
+                        using (FileStream fs = File.Create(destinationFullName + ".part"))
                         {
                             client.DownloadFile(file.FullName, fs);
                         }
+                        File.Move(destinationFullName + ".part", destinationFullName);
                     }
                     client.Disconnect();
                 }
             }
-            catch (Exception)
+            catch (Exception er)
             {
-
+                Logger.Log.Error($"{er}");
             }
         }
 
         /// <summary>
-        /// Failure on one file stops the rest, since the single try wraps the whole loop.
+        /// Failure on one file stops the rest, since the single try wraps the whole loop; the
+        /// error is logged.
         /// </summary>
         public void DownloadFiles(List<string> filesNames, string destinationPath, string remoteVendorDirectory = "/")
         {
@@ -113,18 +116,19 @@ namespace GartaLor.Model
                         var destinationFullName = destinationPath + file.Name;
                         if (!File.Exists(destinationFullName))
                         {
-                            using (FileStream fs = File.OpenWrite(destinationFullName))
+                            using (FileStream fs = File.Create(destinationFullName + ".part"))
                             {
                                 client.DownloadFile(file.FullName, fs);
                             }
+                            File.Move(destinationFullName + ".part", destinationFullName);
                         }
                     }
                     client.Disconnect();
                 }
             }
-            catch (Exception)
+            catch (Exception er)
             {
-
+                Logger.Log.Error($"{er}");
             }
         }
 
@@ -133,7 +137,7 @@ namespace GartaLor.Model
             try
             {
                 // Uploads go under "<root>/logs/<remoteDirectory>"; ChangeDirectory throws if that
-                // folder does not exist, and the error is only logged.
+                // folder does not exist, and the error is logged and rethrown to the caller.
                 string remotePath = (path == null ? this._path : path) + "/logs/" + remoteDirectory;
                 using (var client = new SftpClient(this._url, this._port, this._login, this._pass))
                 {
@@ -150,6 +154,7 @@ namespace GartaLor.Model
             catch (Exception er)
             {
                 Logger.Log.Error($"{er}");
+                throw;
             }
         }
     }

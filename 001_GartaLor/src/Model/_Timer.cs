@@ -49,6 +49,7 @@ namespace GartaLor.Model
                 // elsewhere.
                 ProcessStartInfo psi = new ProcessStartInfo() { WorkingDirectory = workingDirectory, FileName = "UpdateService.exe" };
                 Process update = Process.Start(psi);
+                update?.Dispose();
             }
             catch (Exception er)
             {
