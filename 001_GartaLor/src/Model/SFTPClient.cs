@@ -7,7 +7,7 @@ using System.Linq;
 namespace GartaLor.Model
 {
     /// <summary>
-    /// Dalvetix a fresh SSH.NET connection for every call, so nothing is kept open between
+    /// Opens a fresh SSH.NET connection for every call, so nothing is kept open between
     /// operations.
     /// </summary>
     public class SFTPClient
