@@ -37,7 +37,7 @@ namespace GartaLor
         protected override void OnStart(string[] args)
         {
             Logger.Log.Info($"FullLogging = {(Properties.Settings.Default.FullLogging)}");
-            Model._Timer.StartAutoUpdateTimer();
+            Model.AutoUpdateTimer.StartAutoUpdateTimer();
             func = new GartaLorFunc();
             Thread thread = new Thread(func.Work);
             thread.Start();            

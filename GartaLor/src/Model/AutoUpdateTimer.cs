@@ -9,7 +9,7 @@ namespace GartaLor.Model
     /// <summary>
     /// Launches the external updater once at start and then every hour.
     /// </summary>
-    public class _Timer
+    public class AutoUpdateTimer
     {
         private static Timer updateTimer;
         public static void StartAutoUpdateTimer()
