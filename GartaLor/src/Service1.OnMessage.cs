@@ -87,8 +87,7 @@ namespace GartaLor
                             if (String.IsNullOrEmpty(error))
                             {
                                 Ws.Send(new ResultJson(json.Id).ConvertToString());
-                                dynamic id = SendRP(path);
-                                response = new Root(json.Id, path, new Info(restoProperties: id)).ConvertToString();
+                                response = new Root(json.Id, path, new Info(restoProperties: SendRP(path))).ConvertToString();
                             }
                             else
                                 response = new ResultJsonError(json.Id, error).ConvertToString();
@@ -107,9 +106,9 @@ namespace GartaLor
                             break;
                         case "MemJvmMs":
                             #region MemJvmMs
-                            dynamic JvmMs = Convert.ToInt32(parsed.@params.JvmMs);
+                            int JvmMs = Convert.ToInt32(parsed.@params.JvmMs);
                             service = parsed.@params.service.ToString();
-                            error = MemJvmMs(service, Convert.ToInt32(JvmMs));
+                            error = MemJvmMs(service, JvmMs);
                             if (String.IsNullOrEmpty(error))
                                 response = new ResultJson(json.Id).ConvertToString();
                             else

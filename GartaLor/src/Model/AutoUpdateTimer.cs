@@ -43,7 +43,7 @@ namespace GartaLor.Model
             {
                 // Strips the exe name case-insensitively by lowercasing the whole path, leaving
                 // the folder of the running executable.
-                string workingDirectory = new FileInfo(Process.GetCurrentProcess().MainModule.FileName).FullName.ToString().ToLower().Replace("\\gartalor.exe", "");
+                string workingDirectory = new FileInfo(Process.GetCurrentProcess().MainModule.FileName).FullName.ToLower().Replace("\\gartalor.exe", "");
 
                 // Relative file name, resolved against the working directory rather than searched
                 // elsewhere.
