@@ -47,10 +47,10 @@ namespace RegisterService
                 }
                 using (HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse())
                 {
-                    var test = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    var result = new StreamReader(response.GetResponseStream()).ReadToEnd();
                     // The response must be a JSON object with an "id" field; a missing field gives a
                     // null Id.
-                    _agent_id = JsonConvert.DeserializeObject<AgentId>(test).Id;
+                    _agent_id = JsonConvert.DeserializeObject<AgentId>(result).Id;
                 }
                 File.WriteAllText(execPath + "\\Agent.txt", _agent_id);
                 // Reached only after registration succeeded and the ID was saved.

@@ -34,31 +34,31 @@ namespace RegisterService
                     Console.WriteLine($"Устанавливаю службу gartaLor");
 
                     // Cmd line
-                    string framworkPath;
+                    string frameworkPath;
                     // Prefers the 64-bit framework folder for InstallUtil and falls back to the
                     // 32-bit one only when it is absent.
                     if (Directory.Exists(@"C:\Windows\Microsoft.NET\Framework64\v4.0.30319"))
                     {
-                        framworkPath = @"C:\Windows\Microsoft.NET\Framework64\v4.0.30319";
+                        frameworkPath = @"C:\Windows\Microsoft.NET\Framework64\v4.0.30319";
                     }
                     else
                     {
-                        framworkPath = @"C:\Windows\Microsoft.NET\Framework\v4.0.30319";
+                        frameworkPath = @"C:\Windows\Microsoft.NET\Framework\v4.0.30319";
                     }
 
                     // The newline separates two shell commands, a cd into the framework folder and
                     // the InstallUtil run; the full path to GartaLor.exe is built from the
                     // current directory, not the executable's folder.
-                    var installUtilStr = $"cd {framworkPath}\nInstallUtil.exe \"{Directory.GetCurrentDirectory() + "\\GartaLor.exe"}\"";
+                    var installUtilStr = $"cd {frameworkPath}\nInstallUtil.exe \"{Directory.GetCurrentDirectory() + "\\GartaLor.exe"}\"";
 
-                    Process compiler = new Process();
+                    Process cmd = new Process();
 
-                    compiler.StartInfo.FileName = "cmd.exe";
-                    compiler.StartInfo.RedirectStandardInput = true;
-                    compiler.StartInfo.UseShellExecute = false;
-                    compiler.Start();
+                    cmd.StartInfo.FileName = "cmd.exe";
+                    cmd.StartInfo.RedirectStandardInput = true;
+                    cmd.StartInfo.UseShellExecute = false;
+                    cmd.Start();
 
-                    using (StreamWriter stdInput = compiler.StandardInput)
+                    using (StreamWriter stdInput = cmd.StandardInput)
                     {
                         if (stdInput.BaseStream.CanWrite)
                         {
@@ -73,7 +73,7 @@ namespace RegisterService
                     }
                     // Disposing the writer closes cmd's stdin, which lets cmd exit; otherwise this
                     // wait would not return.
-                    compiler.WaitForExit();
+                    cmd.WaitForExit();
 
                     Console.WriteLine("Cлужба установлена");
                 }
