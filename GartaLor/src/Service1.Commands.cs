@@ -185,19 +185,19 @@ namespace GartaLor
             {
                 // First throws when no installed service has this exact name. In GetLogs that
                 // exception becomes the error reply.
-                var svcs = ServiceController.GetServices()
+                var svc = ServiceController.GetServices()
               .First(s => s.ServiceName == serviceName);
 
                 // Backslashes and single quotes are escaped because the name sits inside a quoted
                 // WMI object path.
-                var mngObj = new ManagementObject($"Win32_Service.Name='{svcs.ServiceName.Replace("\\", "\\\\").Replace("'", "\\'")}'");
+                var mngObj = new ManagementObject($"Win32_Service.Name='{svc.ServiceName.Replace("\\", "\\\\").Replace("'", "\\'")}'");
                 mngObj.Get();
                 // Expects a quoted executable path. Index 1 is the text between the first pair of
                 // quotes.
-                var temp = ((string)mngObj["PathName"]).Split(new char[] { '"' })[1];
+                var executablePath = ((string)mngObj["PathName"]).Split(new char[] { '"' })[1];
                 // Cuts the path back to the "Server" folder. If the path has no "\Server\"
                 // segment, IndexOf returns -1 and Substring throws.
-                return temp.Substring(0, temp.IndexOf(@"\Server\")) + "\\Server";
+                return executablePath.Substring(0, executablePath.IndexOf(@"\Server\")) + "\\Server";
             }
             #endregion
 
@@ -315,20 +315,20 @@ namespace GartaLor
                 try
                 {
                     string zipFileName = "7za.exe"; //Zip-архиватор, который способен обработать указанны файл
-                    ProcessStartInfo fileinfo = new ProcessStartInfo();
-                    fileinfo.WindowStyle = ProcessWindowStyle.Hidden;
-                    fileinfo.WorkingDirectory = fileInf.DirectoryName;
-                    fileinfo.FileName = zipFileName; //Zip-архиватор
+                    ProcessStartInfo startInfo = new ProcessStartInfo();
+                    startInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    startInfo.WorkingDirectory = fileInf.DirectoryName;
+                    startInfo.FileName = zipFileName; //Zip-архиватор
                     //Определяем аргументы к Zip-архиватору:
                     // x - распаковать
                     // <имя файла> - Полный путь к сжимаемому файлу
                     // -o<путь> - Куда сохранить файлы
                     // -y - Отключить вопросы
-                    fileinfo.Arguments = "x \"" + sourceArchive + "\"" + " -o\"" + destination + "\"" + " -y";
-                    Logger.Log.Info($"{fileinfo.FileName} | {fileinfo.Arguments}");
+                    startInfo.Arguments = "x \"" + sourceArchive + "\"" + " -o\"" + destination + "\"" + " -y";
+                    Logger.Log.Info($"{startInfo.FileName} | {startInfo.Arguments}");
                     // Blocks until 7-Zip exits, so callers see the extracted files when this
                     // returns.
-                    using (var process = Process.Start(fileinfo)) process.WaitForExit();
+                    using (var process = Process.Start(startInfo)) process.WaitForExit();
                 }
                 catch (Exception e)
                 {
@@ -347,10 +347,10 @@ namespace GartaLor
                 try
                 {
                     string zipFileName = "7za.exe"; //Zip-архиватор, который будет архивировать файлы
-                    ProcessStartInfo fileinfo = new ProcessStartInfo();
-                    fileinfo.WindowStyle = ProcessWindowStyle.Hidden;
-                    fileinfo.WorkingDirectory = fileInf.DirectoryName;
-                    fileinfo.FileName = zipFileName; //Zip-архиватор
+                    ProcessStartInfo startInfo = new ProcessStartInfo();
+                    startInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    startInfo.WorkingDirectory = fileInf.DirectoryName;
+                    startInfo.FileName = zipFileName; //Zip-архиватор
                     //Определяем аргументы к Zip-архиватору:
                     // a - создать новый архив или добавить файлы в существующий
                     // -tzip - создать zip-архив
@@ -358,11 +358,11 @@ namespace GartaLor
                     // -r0 - рекурсивный обход подкаталогов при поиске файлов для архивирования
                     // <имя файла> - Полный путь к создоваемому файлу
                     // <имя архивируемого файла/путь> - Сжимаемый Файл или путь
-                    fileinfo.Arguments = $"a -tzip -mx5 -r0 \"{archiveFullName}\" \"{sourcePath}\"";
-                    Logger.Log.Info($"{fileinfo.FileName} | {fileinfo.Arguments}");
+                    startInfo.Arguments = $"a -tzip -mx5 -r0 \"{archiveFullName}\" \"{sourcePath}\"";
+                    Logger.Log.Info($"{startInfo.FileName} | {startInfo.Arguments}");
                     // Blocks until 7-Zip exits. GetLogs relies on this: each day's files are in
                     // the zip before the next day is added and before the existence check runs.
-                    using (var process = Process.Start(fileinfo)) process.WaitForExit();
+                    using (var process = Process.Start(startInfo)) process.WaitForExit();
                 }
                 catch (Exception e)
                 {
@@ -436,14 +436,14 @@ namespace GartaLor
             }
 
             /// <summary>
-            /// Stops the service; with changeSartMode it is also disabled, so nothing restarts it.
+            /// Stops the service; with changeStartMode it is also disabled, so nothing restarts it.
             /// </summary>
-            public static string DisabledService(string service, bool changeSartMode = true)
+            public static string DisabledService(string service, bool changeStartMode = true)
             {
                 try
                 {
                     var svc = new ServiceController(service);
-                    if (changeSartMode)
+                    if (changeStartMode)
                     {
                         ServiceHelper.ChangeStartMode(svc, ServiceStartMode.Disabled);
                     }

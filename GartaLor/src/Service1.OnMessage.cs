@@ -187,9 +187,9 @@ namespace GartaLor
                             Ws.Send(new ResultJson(json.Id).ConvertToString());
                             path = parsed.@params.path.ToString();
                             dynamic restoProperties = SendRP(path);
-                            string responce = new Root(json.Id, path, new Info(restoProperties: restoProperties)).ConvertToString();
-                            Ws.Send(responce);
-                            Logger.Log.Info(responce);
+                            string propertiesResponse = new Root(json.Id, path, new Info(restoProperties: restoProperties)).ConvertToString();
+                            Ws.Send(propertiesResponse);
+                            Logger.Log.Info(propertiesResponse);
                             dynamic license = SendLicTxt(path);
                             response = new Root(json.Id, path, new Info(license: license)).ConvertToString();
                             Version();
@@ -209,7 +209,7 @@ namespace GartaLor
                         case "DisabledService":
                             #region DisabledService
                             service = parsed.@params.service.ToString();
-                            error = DisabledService(service, changeSartMode: false);
+                            error = DisabledService(service, changeStartMode: false);
                             if (String.IsNullOrEmpty(error))
                                 response = new ResultJson(json.Id).ConvertToString();
                             else

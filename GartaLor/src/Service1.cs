@@ -149,14 +149,14 @@ namespace GartaLor
                         // null.
                         _agent_id = sr.ReadLine();
                     }
-                    var data1 = JsonConvert.SerializeObject(new 
+                    var json = JsonConvert.SerializeObject(new 
                     {
                         mac_address = RegisterService.Program.GetMACAddress(),
                         public_ip = RegisterService.Program.GetLocalIPAddress(),
                         agent_id = _agent_id
                     });
-                    Logger.Log.Info(data1);
-                    var data = Encoding.UTF8.GetBytes(data1);
+                    Logger.Log.Info(json);
+                    var data = Encoding.UTF8.GetBytes(json);
 
                     using (var stream = httpWebRequest.GetRequestStream())
                         stream.Write(data, 0, data.Length);
